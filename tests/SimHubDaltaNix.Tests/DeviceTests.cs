@@ -81,7 +81,7 @@ namespace SimHubDaltaNix.Tests
             // The board is still listed, so a later sweep opens it again (its query fails); that
             // sweep must not report the faulted unit a second time.
             Assert.Equal(-1, Take(connected).FirmwareVersion);
-            Assert.Equal(0, disconnected.Count);
+            Assert.Empty(disconnected);
         }
 
         [Fact]
