@@ -112,10 +112,12 @@ namespace DaltaNixBoard
         public override void Write(byte[] buffer, int offset, int count)
         {
             var reply = board.Receive(buffer.Skip(offset).Take(count).ToArray());
+            if (reply == null)
+                return;
+            // Wakes a waiting Read only when there is a reply for it to take.
             lock (replies)
             {
-                if (reply != null)
-                    replies.Enqueue(reply);
+                replies.Enqueue(reply);
                 Monitor.PulseAll(replies);
             }
         }
