@@ -135,17 +135,18 @@ namespace SimHubDaltaNix
 
         /// <summary>
         /// Callable from any thread. It waits only on the short sync lock, never on HID I/O.
+        /// Once another thread has disposed the device, the value is dropped.
         /// </summary>
         public void QueueFrame(DaltaNixFrame frame)
         {
             lock (sync) pendingFrame = frame;
-            signal.Set();
+            try { signal.Set(); } catch (ObjectDisposedException) { }
         }
 
         public void QueueBrightness(int level)
         {
             lock (sync) pendingBrightness = level;
-            signal.Set();
+            try { signal.Set(); } catch (ObjectDisposedException) { }
         }
 
         // Reads the firmware version report (0x02). Must be called before the writer thread starts.

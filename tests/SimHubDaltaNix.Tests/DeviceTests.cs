@@ -67,6 +67,9 @@ namespace SimHubDaltaNix.Tests
             list.RaiseChanged();
             Assert.Same(device, Take(disconnected));
             Assert.Empty(manager.Devices);
+            // The telemetry thread can still hold the released unit; queuing to it is a no-op.
+            device.QueueFrame(DaltaNixFrame.AllOn());
+            device.QueueBrightness(10);
 
             list.Add(board);
             list.RaiseChanged();
