@@ -52,11 +52,25 @@ namespace SimHubDaltaNix
             plugin.Controllers.CollectionChanged += Controllers_CollectionChanged;
 
             // Closing the window ends any LED test on the selected board and writes the settings.
+            // It also drops the handlers on the plugin's long-lived objects, so a closed control
+            // is not kept alive and reacting.
             Unloaded += (s, e) =>
             {
+                plugin.Controllers.CollectionChanged -= Controllers_CollectionChanged;
                 // Stop test mode when the settings window is closed.
-                if (selected != null) selected.TestMode = false;
+                if (selected != null) { selected.TestMode = false; selected.PropertyChanged -= Selected_PropertyChanged; }
                 plugin.SaveSettings();
+            };
+
+            // Shown again: the handlers come back (removed first, as the first load already has
+            // them) and the screen catches up with changes it missed.
+            Loaded += (s, e) =>
+            {
+                plugin.Controllers.CollectionChanged -= Controllers_CollectionChanged;
+                plugin.Controllers.CollectionChanged += Controllers_CollectionChanged;
+                if (selected != null) { selected.PropertyChanged -= Selected_PropertyChanged; selected.PropertyChanged += Selected_PropertyChanged; }
+                Controllers_CollectionChanged(this, null);
+                UpdateForgetButton();
             };
 
             UpdateEmptyState();
