@@ -105,7 +105,7 @@ namespace SimHubDaltaNix
         private string serialNumber;
         private string name;
         private bool enabled = true;
-        private int brightness = 128;
+        private int brightness = DaltaNixProtocol.DefaultBrightness;
         private int connectedUnits;
         private bool isConnected;
         private int firmwareVersion = -1;
@@ -121,7 +121,7 @@ namespace SimHubDaltaNix
         /// Clamped to 0..255 before comparing, so 300 is stored as 255 and notifies only if 255 was
         /// not already set.
         /// </summary>
-        public int Brightness { get => brightness; set { if (Set(ref brightness, Math.Max(0, Math.Min(255, value)))) OnPropertyChanged(nameof(BrightnessText)); } }
+        public int Brightness { get => brightness; set { if (Set(ref brightness, Math.Max(0, Math.Min(DaltaNixProtocol.MaxBrightness, value)))) OnPropertyChanged(nameof(BrightnessText)); } }
         public List<DaltaNixLed> Leds { get; set; }
 
         /// <summary>Pads a settings file that predates the current LED count with unused LEDs.</summary>
@@ -131,9 +131,9 @@ namespace SimHubDaltaNix
             // on LED 1 and B on LED 2. Entries past the 16th are discarded.
             var saved = (Leds ?? new List<DaltaNixLed>()).Where(l => l != null).ToList();
             Leds = new List<DaltaNixLed>();
-            // Always exactly 16 LEDs. The renderer indexes DaltaNixProtocol.LedBits by each LED's
+            // Always exactly LedCount LEDs. The renderer indexes DaltaNixProtocol.LedBits by each LED's
             // Index, so this count and that table must agree.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < DaltaNixProtocol.LedCount; i++)
             {
                 var led = i < saved.Count ? saved[i] : new DaltaNixLed();
                 led.Normalize(i);
@@ -141,7 +141,7 @@ namespace SimHubDaltaNix
             }
         }
         [JsonIgnore]
-        public string BrightnessText => ((int)Math.Round(Brightness * 100.0 / 255.0)) + "%";
+        public string BrightnessText => ((int)Math.Round(Brightness * 100.0 / DaltaNixProtocol.MaxBrightness)) + "%";
         /// <summary>Number of USB devices found with this serial number; more than one shows the same data.</summary>
         [JsonIgnore]
         public int ConnectedUnits { get => connectedUnits; set { if (Set(ref connectedUnits, value)) { IsConnected = value > 0; OnPropertyChanged(nameof(StatusText)); } } }
@@ -163,7 +163,7 @@ namespace SimHubDaltaNix
                     return "Disconnected";
                 // Only firmware v1 is accepted. The default -1 (no answer yet) reads as not
                 // responding, and any other reported version reads as unsupported.
-                if (FirmwareVersion != 1)
+                if (FirmwareVersion != DaltaNixProtocol.RequiredFirmwareVersion)
                     return FirmwareVersion >= 0
                         ? "Connected - unsupported firmware v" + FirmwareVersion + " (v1 required)"
                         : "Connected - firmware not responding";

@@ -157,7 +157,7 @@ namespace SimHubDaltaNix
                 controller = new DaltaNixControllerSettings { SerialNumber = "000" };
                 AddController(controller);
             }
-            controller.FirmwareVersion = 1;
+            controller.FirmwareVersion = DaltaNixProtocol.RequiredFirmwareVersion;
             controller.ConnectedUnits = 1;
         }
 

@@ -20,7 +20,7 @@ namespace SimHubDaltaNix
 
         private DaltaNixControllerSettings selected;
 
-        public static readonly double MaxBrightness = 255d;
+        public static readonly double MaxBrightness = DaltaNixProtocol.MaxBrightness;
 
         /// <summary>
         /// Enum.GetValues returns members in ascending numeric order, so these dropdowns list
