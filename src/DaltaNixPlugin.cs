@@ -263,7 +263,7 @@ namespace SimHubDaltaNix
             if (dispatcher == null || dispatcher.CheckAccess())
                 action();
             else
-                dispatcher.BeginInvoke((Delegate)action);
+                dispatcher.BeginInvoke(action);
         }
 
         /// <summary>Drawn in code instead of shipping an image file.</summary>
@@ -278,7 +278,7 @@ namespace SimHubDaltaNix
                 double center = 2 + i * 4;
                 // Radii are 1.2, 1.5, 1.8, 1.8, 1.5, 1.2, with centers at 2, 6, … 22.
                 double radius = (i == 0 || i == 5) ? 1.2 : (i == 2 || i == 3) ? 1.8 : 1.5;
-                leds.Children.Add(new EllipseGeometry(new System.Windows.Point(center, 12), radius, radius));
+                leds.Children.Add(new EllipseGeometry(new Point(center, 12), radius, radius));
             }
             group.Children.Add(new GeometryDrawing(Brushes.White, null, leds));
             group.Children.Add(new GeometryDrawing(null, new Pen(Brushes.White, 1.2),

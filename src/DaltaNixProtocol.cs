@@ -261,7 +261,7 @@ namespace SimHubDaltaNix
         }
 
         // Prefixes the payload with report ID 0, padded to the device output report length.
-        private void Write(System.Collections.Generic.IList<byte> payload)
+        private void Write(IList<byte> payload)
         {
             var report = new byte[reportLength];
             report[0] = 0;
