@@ -86,24 +86,24 @@ namespace SimHubDaltaNix
             // The frame only depends on the controller's settings, so render each one once and
             // share it - a second controller sharing the serial number re-queues the same
             // frame but must not recompute every LED's formula.
-            DaltaNixControllerSettings lastSettings = null;
+            DaltaNixControllerSettings lastController = null;
             DaltaNixFrame frame = null;
             foreach (var device in devices.Devices)
             {
-                var settings = FindSettings(device.SerialNumber);
+                var controller = FindSettings(device.SerialNumber);
                 // Test-mode controllers are skipped so DataUpdate does not overwrite the frame
                 // queued by TestLed.
-                if (settings == null || settings.TestMode)
+                if (controller == null || controller.TestMode)
                     continue;
                 // Only the previous settings are cached. Devices sharing a serial that are not
                 // adjacent are rendered again, which gives the same result.
-                if (!ReferenceEquals(settings, lastSettings))
+                if (!ReferenceEquals(controller, lastController))
                 {
-                    lastSettings = settings;
+                    lastController = controller;
                     // A running preview shows all LEDs regardless of game state or Enabled.
-                    frame = Interlocked.Read(ref settings.BrightnessPreviewUntil) > now
+                    frame = Interlocked.Read(ref controller.BrightnessPreviewUntil) > now
                         ? DaltaNixFrame.AllOn()
-                        : (drive && settings.Enabled ? DaltaNixRenderer.Render(data.NewData, settings, formulaEngine) : DaltaNixFrame.Blank());
+                        : (drive && controller.Enabled ? DaltaNixRenderer.Render(data.NewData, controller, formulaEngine) : DaltaNixFrame.Blank());
                 }
                 device.QueueFrame(frame);
             }

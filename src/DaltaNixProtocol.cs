@@ -433,34 +433,34 @@ namespace SimHubDaltaNix
 
             foreach (var hidDevice in added)
             {
-                var clone = new DaltaNixDevice(hidDevice);
-                if (!clone.Open())
+                var device = new DaltaNixDevice(hidDevice);
+                if (!device.Open())
                 {
                     SimHub.Logging.Current.Warn("DaltaNix: unable to open " + hidDevice.DevicePath);
-                    clone.Dispose();
+                    device.Dispose();
                     continue;
                 }
 
-                clone.Faulted += OnDeviceFaulted;
+                device.Faulted += OnDeviceFaulted;
 
                 lock (sync)
                 {
                     // Plugin end could have occurred while the device was opened.
                     if (disposed)
                     {
-                        clone.Dispose();
+                        device.Dispose();
                         // Returning also skips the remaining added devices, none of which has been
                         // opened yet.
                         return;
                     }
 
-                    devices[clone.DevicePath] = clone;
+                    devices[device.DevicePath] = device;
                 }
 
-                SimHub.Logging.Current.Info("DaltaNix connected: " + clone.SerialNumber
-                    + ", firmware " + clone.FirmwareVersion);
+                SimHub.Logging.Current.Info("DaltaNix connected: " + device.SerialNumber
+                    + ", firmware " + device.FirmwareVersion);
 
-                DeviceConnected?.Invoke(clone);
+                DeviceConnected?.Invoke(device);
             }
         }
 
