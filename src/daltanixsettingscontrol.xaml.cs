@@ -84,7 +84,7 @@ namespace SimHubDaltaNix
             // ListCollectionView needs an IList, so the telemetry list is copied once when the
             // type is initialised. Later changes to the source sequence are not seen.
             ListCollectionView view = new ListCollectionView(DaltaNixTelemetry.All.ToList());
-            view.GroupDescriptions.Add(new PropertyGroupDescription("Category"));
+            view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(DaltaNixDataInfo.Category)));
             return view;
         }
 
@@ -130,7 +130,7 @@ namespace SimHubDaltaNix
 
         private void Selected_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "IsConnected")
+            if (e.PropertyName == nameof(DaltaNixControllerSettings.IsConnected))
                 Dispatcher.BeginInvoke(new Action(UpdateForgetButton));
         }
 
